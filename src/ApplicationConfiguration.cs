@@ -5,6 +5,8 @@ internal static class ApplicationConfiguration
         Application.EnableVisualStyles();
         // Must run before any window is created.
         Application.SetCompatibleTextRenderingDefault(false);
+#if NET
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
     }
 }
