@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -59,15 +60,20 @@ sealed class Launcher : IDisposable
         return true;
     }
 
+    // Runs the docker stand-in in the folder of the compose files, as the launcher does; returns its output.
+    public string Docker(string arguments)
+    {
+        using var proc = Process.Start(new ProcessStartInfo(Path.Combine(Repo, "stubs", "docker", "docker"), arguments)
+            { WorkingDirectory = AppContext.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true })!;
+        string output = proc.StandardOutput.ReadToEnd();
+        proc.WaitForExit();
+        return output;
+    }
+
     public void Dispose()
     {
         // Stops what the test started: the stand-in's containers and its WebODM server.
-        if (Directory.Exists(StateDir) && File.Exists(Path.Combine(Repo, "stubs", "docker", "docker")))
-            using (var stop = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                Path.Combine(Repo, "stubs", "docker", "docker"),
-                "compose -p mellenex -f docker-compose.yml -f docker-compose.nodeodm.yml stop")
-                { WorkingDirectory = AppContext.BaseDirectory, UseShellExecute = false }))
-                stop?.WaitForExit();
+        if (Directory.Exists(StateDir)) Docker("compose -p mellenex -f docker-compose.yml -f docker-compose.nodeodm.yml stop");
         if (!Form.IsDisposed) Form.Dispose();
         SynchronizationContext.SetSynchronizationContext(_previousContext);
         Environment.SetEnvironmentVariable("PATH", OriginalPath);
