@@ -317,7 +317,13 @@ public class MainForm : Form
         BuildTray();
 
         Move += (_, _) => SaveWindowState();
-        Resize += (_, _) => SaveWindowState();
+        Resize += (_, _) =>
+        {
+            SaveWindowState();
+            // Minimizing sends the window to the tray; RestoreFromTray brings it back (while the
+            // icon shows, the window is already there).
+            if (WindowState == FormWindowState.Minimized && !_trayIcon.Visible) { Hide(); _trayIcon.Visible = true; }
+        };
         FormClosing += OnFormClosing;
         Shown += async (_, _) => await StartupSequence();
     }
@@ -1141,11 +1147,13 @@ display:flex;align-items:center;justify-content:center;height:100vh;margin:0'>
         _trayIcon.Visible = false;
     }
 
-    private void ExitApp()
+    private async void ExitApp()
     {
         _isExiting = true;
         _trayIcon.Visible = false;
         _trayIcon.Dispose();
+        // Stop only the containers this run started; ones found running are left alone.
+        if (_containersStartedByUs) await DockerCompose("stop");
         Application.Exit();
     }
 
