@@ -487,7 +487,7 @@ public class MainForm : Form
 
     private void SaveWindowState()
     {
-        if (_skipStateSave || _isExiting) return;
+        if (_skipStateSave || _isExiting || WindowState == FormWindowState.Minimized) return;
 
         var d = new WindowStateData();
         if (WindowState == FormWindowState.Maximized)
@@ -876,7 +876,7 @@ display:flex;align-items:center;justify-content:center;height:100vh;margin:0'>
     {
         try
         {
-            var psInfo = HiddenDocker("compose -p mellenex -f docker-compose.yml -f docker-compose.nodeodm.yml ps -q");
+            var psInfo = HiddenDocker("compose -p mellenex -f docker-compose.yml -f docker-compose.nodeodm.yml ps -a -q");
             psInfo.WorkingDirectory = ComposeDir();
             using var proc = Process.Start(psInfo);
             if (proc == null) return false;
@@ -886,7 +886,7 @@ display:flex;align-items:center;justify-content:center;height:100vh;margin:0'>
             if (proc.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
                 return false;
 
-            // Count containers with state=running
+            // Count containers with state=running; all of them must be, else compose up starts the rest
             var runInfo = HiddenDocker("compose -p mellenex -f docker-compose.yml -f docker-compose.nodeodm.yml ps --status running -q");
             runInfo.WorkingDirectory = ComposeDir();
             using var proc2 = Process.Start(runInfo);
@@ -894,7 +894,8 @@ display:flex;align-items:center;justify-content:center;height:100vh;margin:0'>
             string running = await proc2.StandardOutput.ReadToEndAsync();
             _ = proc2.StandardError.ReadToEndAsync();
             await proc2.WaitForExitAsync();
-            return !string.IsNullOrWhiteSpace(running);
+            return running.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length
+                == output.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
         }
         catch { return false; }
     }

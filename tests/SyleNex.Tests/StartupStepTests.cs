@@ -26,12 +26,17 @@ public class StartupStepTests
     }
 
     [Fact]
-    public void ContainersRunOnceComposedUpAndNotWithoutTheirComposeFiles()
+    public void ContainersRunOnlyWhenAllAreUpAndNotWithoutTheirComposeFiles()
     {
         using var app = new Launcher();
         Assert.False((bool)app.Call("AreContainersRunning")!);
         app.Call("DockerCompose", "up -d");
         Assert.True((bool)app.Call("AreContainersRunning")!);
+
+        // An exited web app container is not "already running": compose up must bring it back.
+        app.Call("DockerCompose", "stop webapp");
+        Assert.False((bool)app.Call("AreContainersRunning")!);
+        app.Call("DockerCompose", "up -d");
 
         // A compose file in the install folder is preferred; without the node-odm file beside it compose fails.
         File.Copy(Path.Combine(AppContext.BaseDirectory, "docker-compose.yml"), Path.Combine(app.InstallDir, "docker-compose.yml"));
