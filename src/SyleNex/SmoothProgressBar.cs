@@ -71,15 +71,15 @@ sealed class SmoothProgressBar : Control
 
             if (x2 > x1)
             {
-                using var fadeIn  = new System.Drawing.Drawing2D.LinearGradientBrush(
+                using var shimmerBrush = new System.Drawing.Drawing2D.LinearGradientBrush(
                     new System.Drawing.PointF(cur,        0),
                     new System.Drawing.PointF(cur + segW, 0),
                     System.Drawing.Color.FromArgb(0,   37, 99, 235),
                     System.Drawing.Color.FromArgb(200, 37, 99, 235));
                 // Peaks opacity at the segment centre and fades to transparent at both ends.
-                fadeIn.SetBlendTriangularShape(0.5f);
+                shimmerBrush.SetBlendTriangularShape(0.5f);
                 using var path = MakeRoundedRect(x1, 0, x2 - x1, Height, Height / 2f);
-                g.FillPath(fadeIn, path);
+                g.FillPath(shimmerBrush, path);
             }
         }
         else if (_value > 0)
