@@ -802,7 +802,6 @@ public class MainForm : Form
 
     private void ShowNavError(Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus status)
     {
-        string es = status.ToString();
         _webView.CoreWebView2.NavigateToString($@"<!DOCTYPE html><html><head><meta charset='utf-8'></head>
 <body style='background:#f8fafc;color:#64748b;font-family:Segoe UI,sans-serif;
 display:flex;align-items:center;justify-content:center;height:100vh;margin:0'>
@@ -810,7 +809,7 @@ display:flex;align-items:center;justify-content:center;height:100vh;margin:0'>
 <div style='font-size:64px;margin-bottom:16px'>&#9888;</div>
 <h1 style='color:#2563eb;margin-bottom:8px;font-size:24px'>MelleNex Drone</h1>
 <p style='margin:12px 0;font-size:16px;color:#334155'>Aplikace se načítá…</p>
-<p style='font-size:13px;color:#94a3b8;margin-bottom:4px'>({es})</p>
+<p style='font-size:13px;color:#94a3b8;margin-bottom:4px'>({status})</p>
 <p style='font-size:12px;color:#94a3b8'>Zkontrolujte, zda Docker Desktop běží.</p>
 <button onclick=""setTimeout(function(){{location.href='{AppUrl}'}},500)"" style='margin-top:24px;padding:12px 36px;background:#2563eb;color:#fff;border:none;border-radius:8px;font-size:15px;cursor:pointer;transition:background .2s' onmouseover=""this.style.background='#1d4ed8'"" onmouseout=""this.style.background='#2563eb'"">Zkusit znovu</button>
 </div></body></html>");
